@@ -358,11 +358,11 @@ namespace Installer
         static Delegate GetDelegate(String delegateName, String methodName)
         {
             Assembly wizardEngineAssembly = GetAssembly("WizardEngine");
-            Type GetAssemblyDelegateType = wizardEngineAssembly.GetType("WizardEngine." + delegateName);
+            Type delegateType = wizardEngineAssembly.GetType("WizardEngine." + delegateName);
             Assembly runtimeAssembly = Assembly.GetEntryAssembly();
             Type masterType = runtimeAssembly.GetType("Installer.Master");
             MethodInfo method = masterType.GetMethod(methodName);
-            return Delegate.CreateDelegate(GetAssemblyDelegateType, method);
+            return Delegate.CreateDelegate(delegateType, method);
         }
 
         static Delegate GetTheGetAssemblyDelegate()
