@@ -391,18 +391,18 @@ namespace Installer
 
         static void Extract(String embeddedFolderName)
         {
-            MethodInfo Extract = GetStaticMethod("FileListLibrary",
+            MethodInfo extract = GetStaticMethod("FileListLibrary",
                                                  "Installer.FileList",
                                                  "Extract");
 
-            Extract.Invoke(null, new Object[] { embeddedFolderName });
+            extract.Invoke(null, new Object[] { embeddedFolderName });
         }
 
         static String SelectLanguage(bool interactiveMode, String propertiesFile)
         {
-            MethodInfo SelectLanguage = GetStaticMethod("SelectLanguage");
+            MethodInfo selectLanguage = GetStaticMethod("SelectLanguage");
 
-            return (String)SelectLanguage.Invoke(null,
+            return (String)selectLanguage.Invoke(null,
                                                  new Object[] { interactiveMode,
                                                                 propertiesFile, });
         }
@@ -418,9 +418,9 @@ namespace Installer
             String propertiesFile,
             String runtimeDirectory)
         {
-            MethodInfo ShowSplashScreen = GetStaticMethod("ShowSplashScreen");
+            MethodInfo showSplashScreen = GetStaticMethod("ShowSplashScreen");
 
-            return (Exception)ShowSplashScreen.Invoke(null,
+            return (Exception)showSplashScreen.Invoke(null,
                                                       new Object[] { interactiveMode,
                                                                      extractMode,
                                                                      validateMode,
